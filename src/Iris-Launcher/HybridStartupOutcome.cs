@@ -1,0 +1,5 @@
+internal enum HybridStartupOutcome {
+    Runtime,
+    Background,
+    Installer
+}

@@ -1,0 +1,7 @@
+internal enum UpdateCheckStatus {
+    Disabled,
+    Available,
+    UpToDate,
+    Failed,
+    Cancelled
+}
