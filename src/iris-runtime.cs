@@ -25,7 +25,7 @@ StartPosition=FormStartPosition.Manual;
 var area=Screen.PrimaryScreen.WorkingArea;Location=new Point(area.Right-Width-18,area.Bottom-Height-18);
 BackColor=Color.FromArgb(239,233,247);ForeColor=Color.FromArgb(45,37,56);Font=new Font("Segoe UI",10);
 StatusLabel=new Label{Text=available?"Iris "+result.Update.Tag.Substring(1)+" is available":installFailed?"Couldn't install update":bridgeFailed?"Couldn't start update checks":"Couldn't check for updates",Left=18,Top=16,Width=384,Height=28,Font=new Font(Font.FontFamily,12,FontStyle.Bold)};
-DetailLabel=new Label{Text=available?"Update when you're ready. Iris will stay open while it downloads.":installFailed?"Iris is still open. You can try updating again when you're ready.":bridgeFailed?"Iris is open. Restart Iris later to try update checks again.":"Iris "+IrisLauncher.PublicVersion.Substring(1)+" is open. You can retry the check.",Left=18,Top=50,Width=384,Height=43};
+DetailLabel=new Label{Text=available?"Update when you're ready. Iris will stay open while it downloads.":installFailed?"Iris is still open. You can try updating again when you're ready.":bridgeFailed?"Iris is open. Restart Iris later to try update checks again.":"Iris "+IrisLauncher.CurrentTag.Substring(1)+" is open. You can retry the check.",Left=18,Top=50,Width=384,Height=43};
 PrimaryButton=new Button{Text=available?"Update":"Retry",Left=182,Top=109,Width=104,Height=30};
 LaterButton=new Button{Text="Not now",Left=296,Top=109,Width=106,Height=30};
 Controls.AddRange(new Control[]{StatusLabel,DetailLabel,PrimaryButton,LaterButton});
@@ -54,7 +54,7 @@ sealed class CheckWindow:Form{
  internal readonly Label StatusLabel,DetailLabel;
  internal CheckWindow(UpdateRetryOptions settings=null,Func<CancellationToken,IProgress<UpdateAttempt>,Task<UpdateCheckResult>> operation=null){
   options=settings??new UpdateRetryOptions();
-  check=operation??((token,progress)=>IrisLauncher.CheckFeedAsync(IrisLauncher.PublicVersion,null,token,progress,options));
+  check=operation??((token,progress)=>IrisLauncher.CheckFeedAsync(IrisLauncher.CurrentTag,null,token,progress,options));
   Text="Iris update";
 ClientSize=new Size(470,190);FormBorderStyle=FormBorderStyle.FixedDialog;
  MaximizeBox=false;MinimizeBox=false;StartPosition=FormStartPosition.CenterScreen;
@@ -98,7 +98,7 @@ async Task CheckNow(){
   Result=result;
   if(result.Status==UpdateCheckStatus.Failed){
    StatusLabel.Text="Couldn't check for updates";
-   DetailLabel.Text="Retry the check, or open Iris "+IrisLauncher.PublicVersion.Substring(1)+".";
+   DetailLabel.Text="Retry the check, or open Iris "+IrisLauncher.CurrentTag.Substring(1)+".";
    bar.Visible=false;RetryButton.Visible=true;AcceptButton=RetryButton;ActiveControl=RetryButton;
   }else{
    finished=true;
@@ -111,7 +111,7 @@ async Task CheckNow(){
   if(!IsDisposed&&!finished){
    Result=new UpdateCheckResult{Status=UpdateCheckStatus.Failed,FailureCode="check_error"};
    StatusLabel.Text="Couldn't check for updates";
-   DetailLabel.Text="Retry the check, or open Iris "+IrisLauncher.PublicVersion.Substring(1)+".";
+   DetailLabel.Text="Retry the check, or open Iris "+IrisLauncher.CurrentTag.Substring(1)+".";
    bar.Visible=false;RetryButton.Visible=true;
   }
  }finally{
