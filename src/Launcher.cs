@@ -28,6 +28,7 @@ internal sealed class BackgroundUpdateContext : ApplicationContext
 
     internal BackgroundUpdateContext(BackgroundUpdateServices operations)
     {
+        if (SynchronizationContext.Current == null) SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         services = operations;
         if (services == null || services.StartRuntime == null || services.Check == null)
         {
