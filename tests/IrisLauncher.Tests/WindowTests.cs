@@ -97,57 +97,59 @@ public class WindowTests {
                 Check = async token => { await Task.Delay(20); checks++; return new UpdateCheckResult { Status = UpdateCheckStatus.Failed, FailureCode = "network_error" }; },
                 Options = Release.NoDelay()
             };
-            RunBackground(services, context => {
+            Assert.True(RunBackground(services, context => {
                 UpdateNotice notice = context.Notice;
                 if (notice == null || notices.Count == checks) return;
                 notices.Add(notice.StatusLabel.Text + (notice.InvokeRequired ? " (made on another thread)" : ""));
                 if (checks == 1) notice.PrimaryButton.PerformClick(); else alive = false;
-            }, () => alive = false);
+            }));
             Assert.Equal(new[] { "Couldn't check for updates", "Couldn't check for updates" }, notices);
             Assert.Equal(2, checks);
         });
     }
 
-    // Runs the background loop as Main does, on a thread with no synchronization context of its own yet.
-    static void RunBackground(BackgroundUpdateServices services, Action<BackgroundUpdateContext> step, Action giveUp) {
+    // Runs the background loop as Main does, on a thread with no synchronization context of its own yet;
+    // returns false when the loop had to be ended after 30 s.
+    static bool RunBackground(BackgroundUpdateServices services, Action<BackgroundUpdateContext> step) {
         var outer = System.Threading.SynchronizationContext.Current;
         System.Threading.SynchronizationContext.SetSynchronizationContext(null);
+        bool gaveUp = false;
         try {
             using (var context = new BackgroundUpdateContext(services)) {
-                Every50Ms(() => step(context), giveUp);
+                Every50Ms(() => step(context), () => { gaveUp = true; context.ExitThread(); });
                 Application.Run(context);
             }
         } finally { System.Threading.SynchronizationContext.SetSynchronizationContext(outer); }
+        return !gaveUp;
     }
 
-    // Runs the background loop, asks for the update once it is running, and ends the loop if the update doesn't.
-    static bool UpdateInBackground(BackgroundUpdateServices services, Func<bool> alive, Action stop) {
-        var exit = services.StartRuntime().RequestExitAsync;
-        services.StartRuntime = () => new UpdaterRuntime { IsAlive = alive, RequestExitAsync = exit };
+    // Runs the background loop with Iris open and asks for the update; Iris closes when asked only if irisCloses.
+    // After a failed update the test closes Iris, so that the loop ends; after an installed one it must end by itself.
+    static bool UpdateInBackground(BackgroundUpdateServices services, bool irisCloses) {
+        bool alive = true;
+        services.StartRuntime = () => new UpdaterRuntime { IsAlive = () => alive, RequestExitAsync = token => { alive = !irisCloses; return Task.FromResult(irisCloses); } };
         services.Check = token => Task.FromResult(new UpdateCheckResult { Status = UpdateCheckStatus.UpToDate });
         services.Confirm = update => true;
         services.InstallReady = () => true;
         services.Options = Release.NoDelay();
         Task<bool> running = null;
-        RunBackground(services, context => {
+        Assert.True(RunBackground(services, context => {
             if (running == null) running = context.UpdateNowAsync(Release.Update());
-            else if (running.IsCompleted) stop();
-        }, stop);
+            else if (running.IsCompleted && !running.Result) alive = false;
+        }), "the loop did not end");
         return running.Result;
     }
 
     [Fact]
     public void BackgroundUpdateInstallsOnceIrisHasClosed() {
         UiThread.Run(() => {
-            bool alive = true;
             string path = Release.Downloaded();
             var installed = new List<string>();
             var services = new BackgroundUpdateServices {
-                StartRuntime = () => new UpdaterRuntime { RequestExitAsync = token => { alive = false; return Task.FromResult(true); } },
                 Download = (update, token) => Task.FromResult(path),
                 Install = (update, file) => installed.Add(file)
             };
-            Assert.True(UpdateInBackground(services, () => alive, () => alive = false));
+            Assert.True(UpdateInBackground(services, irisCloses: true));
             Assert.Equal(new[] { path }, installed);
             IrisLauncher.RemoveDownload(path);
         });
@@ -156,16 +158,14 @@ public class WindowTests {
     [Fact]
     public void BackgroundUpdateWaitsWhenIrisDoesNotClose() {
         UiThread.Run(() => {
-            bool alive = true;
             string path = Release.Downloaded();
             var messages = new List<string>();
             var services = new BackgroundUpdateServices {
-                StartRuntime = () => new UpdaterRuntime { RequestExitAsync = token => Task.FromResult(false) },
                 Download = (update, token) => Task.FromResult(path),
                 Install = (update, file) => messages.Add("installed"),
                 ApplyFailure = messages.Add
             };
-            Assert.False(UpdateInBackground(services, () => alive, () => alive = false));
+            Assert.False(UpdateInBackground(services, irisCloses: false));
             Assert.Equal(new[] { "Iris couldn't close safely, so the update wasn't installed. Save any open edits and try again." }, messages);
             Assert.False(File.Exists(path));
         });
