@@ -57,7 +57,7 @@ internal static class IrisLauncher {
                     StartBackground = remaining => {
                         using (var context = new BackgroundUpdateContext(BackgroundServices(runtime, script, root, retry, remaining))) {
                             ShowReleaseNotesOnce(root, CurrentTag);
-                            Application.Run(context);
+                            if (!context.Stopping) Application.Run(context);
                         }
                     },
                     Failure = message => MessageBox.Show(message, "Iris update", MessageBoxButtons.OK, MessageBoxIcon.Information)

@@ -123,6 +123,39 @@ public class WindowTests {
         return !gaveUp;
     }
 
+    // Main, with the quick check failing: Iris exits while "What's new" is still open, so the background loop
+    // stops before Main would run it; Main must end once the window closes.
+    [Fact]
+    public void MainEndsWhenIrisExitsWhileWhatsNewIsOpen() {
+        string root = AppDomain.CurrentDomain.BaseDirectory, runtime = Path.Combine(root, "runtime", "IrisRuntime.exe");
+        Directory.CreateDirectory(Path.GetDirectoryName(runtime));
+        // The launcher stands for an Iris that exits at once: given the script's path, it exits 2.
+        File.Copy(Path.Combine(root, "IrisLauncher.exe"), runtime, true);
+        File.WriteAllText(Path.Combine(root, "Iris.ahk"), "");
+        File.Delete(IrisLauncher.ReleaseNoticePath(root, null, true));
+        var timer = new Timer { Interval = 50 };
+        try {
+            UiThread.Run(() => {
+                Stopwatch watch = Stopwatch.StartNew(), shown = null;
+                bool gaveUp = false;
+                timer.Tick += delegate {
+                    var open = Application.OpenForms.OfType<Form>().ToList();
+                    if (shown == null && open.OfType<ReleaseNotesWindow>().Any()) shown = Stopwatch.StartNew();
+                    if (watch.Elapsed.TotalSeconds > 30) { gaveUp = true; open.ForEach(form => form.Close()); Application.ExitThread(); }
+                    else if (shown != null && shown.Elapsed.TotalSeconds > 5) open.ForEach(form => form.Close());
+                };
+                timer.Start();
+                Assert.Equal(0, IrisLauncher.Main(new string[0]));
+                Assert.NotNull(shown);
+                Assert.False(gaveUp, "the launcher went on running after Iris had exited");
+            });
+        } finally {
+            UiThread.Run(timer.Dispose);
+            Directory.Delete(Path.GetDirectoryName(runtime), true);
+            File.Delete(Path.Combine(root, "Iris.ahk"));
+        }
+    }
+
     // Runs the background loop with Iris open and asks for the update; Iris closes when asked only if irisCloses.
     // After a failed update the test closes Iris, so that the loop ends; after an installed one it must end by itself.
     static bool UpdateInBackground(BackgroundUpdateServices services, bool irisCloses) {
