@@ -11,11 +11,12 @@ using Xunit;
 [Collection("Windows")]
 public class WindowTests {
     // Calls step on the window's own loop every 50 ms until the loop ends; gives up after 30 s.
-    static void Every50Ms(Action step, Action giveUp) {
+    static Timer Every50Ms(Action step, Action giveUp) {
         var watch = Stopwatch.StartNew();
         var timer = new Timer { Interval = 50 };
         timer.Tick += delegate { if (watch.Elapsed.TotalSeconds > 30) { timer.Stop(); giveUp(); } else step(); };
         timer.Start();
+        return timer;
     }
 
     [Fact]
@@ -133,24 +134,23 @@ public class WindowTests {
         File.Copy(Path.Combine(root, "IrisLauncher.exe"), runtime, true);
         File.WriteAllText(Path.Combine(root, "Iris.ahk"), "");
         File.Delete(IrisLauncher.ReleaseNoticePath(root, null, true));
-        var timer = new Timer { Interval = 50 };
+        Timer timer = null;
         try {
             UiThread.Run(() => {
-                Stopwatch watch = Stopwatch.StartNew(), shown = null;
+                Stopwatch shown = null;
                 bool gaveUp = false;
-                timer.Tick += delegate {
+                // The timer outlives Main's loops, so it is stopped below, before another test runs a loop.
+                timer = Every50Ms(() => {
                     var open = Application.OpenForms.OfType<Form>().ToList();
                     if (shown == null && open.OfType<ReleaseNotesWindow>().Any()) shown = Stopwatch.StartNew();
-                    if (watch.Elapsed.TotalSeconds > 30) { gaveUp = true; open.ForEach(form => form.Close()); Application.ExitThread(); }
                     else if (shown != null && shown.Elapsed.TotalSeconds > 5) open.ForEach(form => form.Close());
-                };
-                timer.Start();
+                }, () => { gaveUp = true; Application.OpenForms.OfType<Form>().ToList().ForEach(form => form.Close()); Application.ExitThread(); });
                 Assert.Equal(0, IrisLauncher.Main(new string[0]));
                 Assert.NotNull(shown);
                 Assert.False(gaveUp, "the launcher went on running after Iris had exited");
             });
         } finally {
-            UiThread.Run(timer.Dispose);
+            UiThread.Run(() => { if (timer != null) timer.Dispose(); });
             Directory.Delete(Path.GetDirectoryName(runtime), true);
             File.Delete(Path.Combine(root, "Iris.ahk"));
         }
