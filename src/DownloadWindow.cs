@@ -192,8 +192,8 @@ internal sealed class DownloadWindow : Form {
                         ? "The download timed out. Retry, or cancel the update."
                         : "Retry the download, or cancel the update.")
                     : (failure != null && failure.Code == "timeout"
-                        ? "The download timed out. Retry, or open Iris 0.78.112."
-                        : "Retry the download, or open Iris 0.78.112.");
+                        ? "The download timed out. Retry, or open Iris " + IrisLauncher.CurrentTag.Substring(1) + "."
+                        : "Retry the download, or open Iris " + IrisLauncher.CurrentTag.Substring(1) + ".");
                 bar.Visible = false;
                 RetryButton.Visible = true;
                 AcceptButton = (IButtonControl) RetryButton;

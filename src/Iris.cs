@@ -51,7 +51,7 @@ internal sealed class UpdateFailureException : IOException {
 
 internal sealed class HybridStartupServices {
   internal bool SkipUpdate;
-  internal string CurrentTag = "v0.78.112";
+  internal string CurrentTag = IrisLauncher.CurrentTag;
   internal UpdateRetryOptions Options = new UpdateRetryOptions();
   internal Func<UpdateRetryOptions, CancellationToken,
                 Task<UpdateCheckResult>> Check;

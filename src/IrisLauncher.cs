@@ -19,7 +19,7 @@ internal static class IrisLauncher {
     internal const string CurrentTag = "v0.78.112";
     internal const string AppMutex = "Local\\Iris.Parser.Application";
     internal const string DownloadRoot = "https://downloads.launcher.example/";
-    internal const string Feed = "https://downloads.launcher.example/updates/releases.json";
+    internal const string Feed = DownloadRoot + "updates/releases.json";
     internal const long MaximumInstaller = 262144000L;
     internal const int MaximumNotesCharacters = 6000;
     internal const long MaximumNotesFileBytes = 32768L;
@@ -341,7 +341,7 @@ internal static class IrisLauncher {
     internal static HttpClient Client(TimeSpan timeout, HttpMessageHandler handler = null) {
         ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
         var client = new HttpClient(handler ?? new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }, handler == null) { Timeout = timeout };
-        client.DefaultRequestHeaders.UserAgent.ParseAdd("Iris/0.78.112");
+        client.DefaultRequestHeaders.UserAgent.ParseAdd("Iris/" + CurrentTag.Substring(1));
         client.DefaultRequestHeaders.Accept.ParseAdd("application/json");
         return client;
     }
