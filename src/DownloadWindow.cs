@@ -9,7 +9,7 @@ using System.Windows.Forms;
 internal sealed class DownloadWindow : Form {
     private readonly UpdateInfo update;
     private readonly UpdateRetryOptions options;
-    private readonly Func <CancellationToken, IProgress <int> , IProgress <UpdateAttempt> , Task <string>> download;
+    private readonly Func<CancellationToken, IProgress<int>, IProgress<UpdateAttempt>, Task<string>> download;
     private readonly CancellationTokenSource cancel = new CancellationTokenSource();
     private readonly ProgressBar bar = new ProgressBar();
     private CancellationTokenRegistration parentCancellation;
@@ -27,7 +27,7 @@ internal sealed class DownloadWindow : Form {
     internal DownloadWindow(
         UpdateInfo item,
         UpdateRetryOptions settings = null,
-        Func <CancellationToken, IProgress <int> , IProgress <UpdateAttempt> , Task <string>> operation = null,
+        Func<CancellationToken, IProgress<int>, IProgress<UpdateAttempt>, Task<string>> operation = null,
         CancellationToken parentToken = default) {
         update = item;
         options = settings ?? new UpdateRetryOptions();
@@ -74,7 +74,7 @@ internal sealed class DownloadWindow : Form {
             Height = 30
         };
         Controls.AddRange(new Control[] { StatusLabel, DetailLabel, bar, RetryButton, OpenButton });
-        CancelButton = (IButtonControl) OpenButton;
+        CancelButton = OpenButton;
         OpenButton.Click += (s, e) => OpenCurrent();
         RetryButton.Click += async (s, e) => await DownloadNow();
         FormClosing += (s, e) => {
@@ -152,8 +152,8 @@ internal sealed class DownloadWindow : Form {
         StatusLabel.Text = "Downloading Iris " + update.Tag.Substring(1);
         DetailLabel.Text = "Your settings and saved history will be kept.";
         try {
-            var progress = new Progress <int> (value => { if (!IsDisposed && !finished) bar.Value = value; });
-            var attempts = new Progress <UpdateAttempt> (item => {
+            var progress = new Progress<int>(value => { if (!IsDisposed && !finished) bar.Value = value; });
+            var attempts = new Progress<UpdateAttempt>(item => {
                 if (IsDisposed || finished || cancelRequested || !running) {
                     return;
                 }
@@ -196,7 +196,7 @@ internal sealed class DownloadWindow : Form {
                         : "Retry the download, or open Iris " + IrisLauncher.CurrentTag.Substring(1) + ".");
                 bar.Visible = false;
                 RetryButton.Visible = true;
-                AcceptButton = (IButtonControl) RetryButton;
+                AcceptButton = RetryButton;
                 ActiveControl = RetryButton;
             }
         } finally {
