@@ -65,14 +65,14 @@ internal class ReleaseNotesDialog : Form
             textHeight = TextRenderer.MeasureText(plainNotes, Font, new Size(textWidth - 12, 10000), TextFormatFlags.NoPrefix | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak).Height;
         }
         int notesHeight = Math.Max(44, Math.Min(maximumNotesHeight, textHeight + 14));
-        footerTop = 82 + 20 + notesHeight + 14;
+        footerTop = HeaderHeight + 20 + notesHeight + 14;
         ClientSize = new Size(dialogWidth, footerTop + FooterHeight);
 
         Panel header = new Panel { Bounds = new Rectangle(1, 1, dialogWidth - 2, HeaderHeight - 1), BackColor = titleBand };
-        Label title_label = new Label { Text = heading, Font = DialogFont(18f, true), ForeColor = titleText, UseMnemonic = false, Bounds = new Rectangle(72, version == "" ? 18 : 12, 435, version == "" ? 48 : 36), TextAlign = ContentAlignment.MiddleLeft };
+        Label titleLabel = new Label { Text = heading, Font = DialogFont(18f, true), ForeColor = titleText, UseMnemonic = false, Bounds = new Rectangle(72, version == "" ? 18 : 12, 435, version == "" ? 48 : 36), TextAlign = ContentAlignment.MiddleLeft };
         header.MouseDown += DragCaption;
-        title_label.MouseDown += DragCaption;
-        header.Controls.Add(title_label);
+        titleLabel.MouseDown += DragCaption;
+        header.Controls.Add(titleLabel);
         if (version != "")
         {
             Label subtitle = new Label { Text = version, Font = DialogFont(9.5f), UseMnemonic = false, ForeColor = highContrast ? titleText : Color.FromArgb(228, 216, 240), Bounds = new Rectangle(74, 49, 400, 20) };
@@ -153,10 +153,10 @@ internal class ReleaseNotesDialog : Form
                 var file = new System.IO.FileInfo(path);
                 if (!file.Exists || file.Length < 24 || file.Length > 2097152) continue;
                 using (System.IO.FileStream stream = file.OpenRead())
-                using (Image light = Image.FromStream(stream, true, true))
+                using (Image original = Image.FromStream(stream, true, true))
                 {
-                    if ((long)light.Width * light.Height > 8000000) continue;
-                    Bitmap bitmap = new Bitmap(light);
+                    if ((long)original.Width * original.Height > 8000000) continue;
+                    Bitmap bitmap = new Bitmap(original);
                     screenshotImages.Add(bitmap);
                     pictures.Add(new PictureBox
                     {
