@@ -51,8 +51,8 @@ internal static class IrisLauncher {
                     },
                     Install = (update, installer) => StartUpdate(update, installer, root),
                     StartRuntime = () => {
-                StartRuntime(runtime, script, root);
-                            ShowReleaseNotesOnce(root, CurrentTag);
+                        StartRuntime(runtime, script, root);
+                        ShowReleaseNotesOnce(root, CurrentTag);
                     },
                     StartBackground = remaining => {
                         using (var context = new BackgroundUpdateContext(BackgroundServices(runtime, script, root, retry, remaining))) {
@@ -488,7 +488,7 @@ internal static class IrisLauncher {
                 ReportAttempt(options, progress, "feed", attempt, ex.Code);
                 if (!ex.Transient || attempt == AttemptLimit(options)) { ReportAttempt(options, progress, "feed", attempt, "failed"); return new UpdateCheckResult { Status = UpdateCheckStatus.Failed, Attempts = attempt, FailureCode = ex.Code }; }
                 await RetryDelay(options, progress, "feed", attempt, token).ConfigureAwait(false);
-}
+            }
         } catch (OperationCanceledException) {
             ReportAttempt(options, progress, "feed", reached, "cancelled");
             return new UpdateCheckResult { Status = UpdateCheckStatus.Cancelled, Attempts = reached, FailureCode = "cancelled" };
@@ -562,10 +562,8 @@ internal static class IrisLauncher {
                     using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
                         var buffer = new byte[65536]; long total = 0; int count;
                         while (true) {
-                            int read;
-                            try { read = await ReadUpdateStreamAsync(input, buffer, downloadCancellation.Token).ConfigureAwait(false); }
+                            try { count = await ReadUpdateStreamAsync(input, buffer, downloadCancellation.Token).ConfigureAwait(false); }
                             catch (IOException) { throw new UpdateFailureException("network_error", true); }
-                            count = read;
                             if (count == 0) break;
                             total += count; if (total > update.Size) throw new UpdateFailureException("oversized_download", false);
                             await output.WriteAsync(buffer, 0, count, downloadCancellation.Token).ConfigureAwait(false);
